@@ -13,7 +13,7 @@ namespace ValdaRia {
     internal class Entry { public string Hash; public long Size; public string Path; }
 
     internal static class Program {
-        public const string BaseUrl = "https://play.example/patch/";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("VALDARIA_PATCH_URL") ?? "https://play.example/patch/";
         public const string WebsiteUrl = "https://play.example/";
         public const string LauncherMutex = "ValdaRiaLauncher";
         public const string GameExe = "main.exe";
