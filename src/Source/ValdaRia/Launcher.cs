@@ -50,7 +50,7 @@ namespace ValdaRia {
             logo.Location = new Point(128, 8);
             logo.Size = new Size(256, 195);
             logo.SizeMode = PictureBoxSizeMode.Zoom;
-            System.IO.Stream img = typeof(LauncherForm).Assembly.GetManifestResourceStream("logo.jpg");
+            Stream img = typeof(LauncherForm).Assembly.GetManifestResourceStream("logo.jpg");
             if (img != null) logo.Image = Image.FromStream(img);
 
             status.SetBounds(16, 214, 480, 22);
